@@ -1,0 +1,10 @@
+using System.Linq;
+
+namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
+{
+    /// <summary>
+    /// Event handler delegate to which the user needs to attach to, to get 
+    /// notifications from VDM on device disconnection.
+    /// </summary>
+    public delegate void DisconnectedEventHandler();
+}
