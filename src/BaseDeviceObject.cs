@@ -225,8 +225,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             #endregion
 
             // Starting with CaptureComplete true and CaptureStarted false means stop and force are
-            // refused with NoValidCaptureToStop. It also means GetSample is not served from the
-            // frame before the first capture.
+            // refused with NoValidCaptureToStop. A GetSample before the first capture finds no
+            // frame and is answered with NoValidCaptureToStop.
             this.CaptureComplete = true;
             this.CaptureStarted = false;
 
@@ -376,7 +376,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             else
             {
                 // The flags change before StartCapture runs, so sample requests handled while
-                // StartCapture is in progress are already served from the live frame. If
+                // StartCapture is in progress go unanswered until the capture completes. If
                 // StartCapture throws, the flags stay as set here. Every further start request is
                 // then answered DeviceServiceBusy until a force capture, or a stop that succeeds,
                 // clears CaptureStarted.
@@ -677,11 +677,11 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
         /// <param name="socketServer">Socket server object to which the frame needs to be sent to</param>
         protected void SendVideoFrame(BERRequest request, string formatType, BaseSocketServer socketServer)
         {
-            // GetFrame is always answered from the current frame, but GetSample only while a
-            // capture is still running. Once CaptureComplete is true this method sends nothing, so
-            // the derived GetSample has to answer that request itself.
+            // GetFrame is always answered from the current frame, but GetSample only once the
+            // capture is complete, so it gets the final image. While a capture is running this
+            // method sends nothing for a GetSample.
             if ((request.RequestCode == BERRequestCode.GetFrame) ||
-                (request.RequestCode == BERRequestCode.GetSample && !this.CaptureComplete))
+                (request.RequestCode == BERRequestCode.GetSample && this.CaptureComplete))
             {
                 BERResponse berResponse = new BERResponse();
 

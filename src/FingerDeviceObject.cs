@@ -330,8 +330,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
         #region Capture Methods
 
         /// <summary>
-        /// Maps a position to the reader's finger code: 1 to 5 left thumb to little finger, 6 to 10
-        /// right, 13 and 14 right and left slap, 15 both thumbs. Anything else becomes 0.
+        /// Maps a position to the reader's finger code: 1 to 5 right thumb to little finger, 6 to 10
+        /// left, 13 and 14 right and left slap, 15 both thumbs. Anything else becomes 0.
         /// </summary>
         private static int GetFingerPosition(BiometricPositionType bioPosition)
         {
@@ -339,43 +339,43 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             {
                 case BiometricPositionType.LEFT_THUMB:
                     {
-                        return 1;
+                        return 6;
                     }
                 case BiometricPositionType.LEFT_INDEX_FINGER:
                     {
-                        return 2;
+                        return 7;
                     }
                 case BiometricPositionType.LEFT_MIDDLE_FINGER:
                     {
-                        return 3;
+                        return 8;
                     }
                 case BiometricPositionType.LEFT_RING_FINGER:
                     {
-                        return 4;
+                        return 9;
                     }
                 case BiometricPositionType.LEFT_LITTLE_FINGER:
                     {
-                        return 5;
+                        return 10;
                     }
                 case BiometricPositionType.RIGHT_THUMB:
                     {
-                        return 6;
+                        return 1;
                     }
                 case BiometricPositionType.RIGHT_INDEX_FINGER:
                     {
-                        return 7;
+                        return 2;
                     }
                 case BiometricPositionType.RIGHT_MIDDLE_FINGER:
                     {
-                        return 8;
+                        return 3;
                     }
                 case BiometricPositionType.RIGHT_RING_FINGER:
                     {
-                        return 9;
+                        return 4;
                     }
                 case BiometricPositionType.RIGHT_LITTLE_FINGER:
                     {
-                        return 10;
+                        return 5;
                     }
                 case BiometricPositionType.RIGHT_SLAP_FINGERS:
                     {
