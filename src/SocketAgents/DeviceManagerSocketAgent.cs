@@ -131,14 +131,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.SocketAgents
             }
             finally
             {
-                // The next request connects again.
-                lock (_SendLock)
-                {
-                    if (_Client == client)
-                    {
-                        _Client = null;
-                    }
-                }
+                // The next request finds the client closed and fails, so the VDM handshakes anew.
                 client.Close();
             }
         }

@@ -1,7 +1,6 @@
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Threading;
 using Peltevel.Dormezo.OBBERIA.EC.Messages;
 using Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager;
 using Xunit;
@@ -68,7 +67,6 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Tests
         {
             int connects = _Vdm.DeviceManager.Requests(MessageType.Connect).Count;
             _Vdm.DeviceManager.Stop();
-            Thread.Sleep(3000);
             _Vdm.DeviceManager.Start();
             VdmFixture.WaitFor(() => _Vdm.DeviceManager.Requests(MessageType.Connect).Count > connects, 20);
         }
