@@ -93,15 +93,13 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 _SlapCollection = RealScanReader.Readers;
                 _SlapCollection.OnDeviceCountChangedEvent += new DeviceCountChangedHandler(SlapCollection_OnDeviceCountChangedEvent);
             }
-            if (_SlapCollection.Count > 0)
+            if (_SlapCollection.Count > 0 && _Device != _SlapCollection[0])
             {
-                // Only the first reader is used; with no reader present _Device keeps its old
-                // value, which may be null.
+                // Only the first reader is used, and its handlers are added once, when it is
+                // taken; with no reader present _Device keeps its old value, which may be null.
                 _Device = (RealScanReader)_SlapCollection[0];
+                AddEventHandlers();
             }
-            // This runs on every count change, so handlers are added again to the same device each
-            // time a reader arrives while one is already held.
-            AddEventHandlers();
         }
 
         private void AddEventHandlers()

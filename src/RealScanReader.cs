@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows.Threading;
 using Peltevel.Dormezo.OBBERIA.EC.Entities;
+using Peltevel.Dormezo.OBBERIA.EC.Utilities;
 using System.Text;
 
 namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
@@ -200,22 +203,23 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
             /// <summary>
             /// Runs for the initial count and again whenever the SDK reports a change. It adds
-            /// readers that are not yet present and never removes any.
+            /// readers that are not yet present and never removes any. Runs are serialised, since
+            /// the first runs on a pool thread and later ones on the SDK's thread.
             /// </summary>
+            [MethodImpl(MethodImplOptions.Synchronized)]
             private void DeviceCountChanged(int deviceCount)
             {
                 for (int i = 0; i < deviceCount; i++)
                 {
                     RealScanDeviceInfo deviceInfo;
-                    // currentDeviceHandle is overwritten on each pass, so after the loop it holds
-                    // the handle of the last enumerated device; Capture, ForceCapture and Cancel
-                    // all use that shared value.
+                    // currentDeviceHandle is overwritten on each pass; each reader keeps the handle
+                    // it was created with.
                     RS_GetDeviceInfoFromIndex(i, ref currentDeviceHandle, ref currentUID);
                     if (currentDeviceHandle < 0)
                     {
-                        // A negative handle ends the loop and reports a count of zero, even when
-                        // earlier indexes succeeded.
-                        deviceCount = 0;
+                        // A negative handle ends the loop and reports the devices enumerated
+                        // before it.
+                        deviceCount = i;
                     }
                     else
                     {
@@ -232,10 +236,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                         deviceInfo.typeName = Convert.ToString(uid);
                         deviceInfo.firmwareRev = Encoding.UTF8.GetString(deviceData.firmwareVersion, 0, 8);
                         string x = Encoding.UTF8.GetString(deviceData.productName, 0, 16);
-                        // productName is null-terminated inside its 16 bytes; if no terminator
-                        // exists pos is -1 and GetString throws.
-                        int pos = x.IndexOf("\0");
-                        deviceInfo.productName = Encoding.UTF8.GetString(deviceData.productName, 0, pos);
+                        // productName is null-terminated inside its 16 bytes, or fills them all.
+                        int pos = Array.IndexOf(deviceData.productName, (byte)0);
+                        deviceInfo.productName = Encoding.UTF8.GetString(deviceData.productName, 0, pos < 0 ? deviceData.productName.Length : pos);
 
 
                         // Compares with the implicit string conversion of deviceInfo, so a device
@@ -246,12 +249,13 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                             {
                                 var device = new RealScanReader(currentDeviceHandle, deviceInfo);
 
-                                // Add fails on a duplicate key; the exception is swallowed so one
-                                // bad device does not abort enumeration.
+                                // Add fails on a duplicate key; the exception is logged so one bad
+                                // device does not abort enumeration.
                                 this.Add(device);
                             }
-                            catch (Exception)
+                            catch (Exception ex)
                             {
+                                TraceLogger.Log("RealScanReader.DeviceCountChanged(): Unable to add device " + (string)deviceInfo + " - " + ex.Message, TraceEventType.Error, LogType.ErrorLog);
                             }
                         }
                     }
@@ -497,7 +501,6 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             }
             set
             {
-                deviceHandle = readers.currentDeviceHandle;
                 if (value)
                 {
                     RSCaptureMode r = FromFingerPosition(FingerPosition);
@@ -512,9 +515,8 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
         public void ForceCapture()
         {
-            deviceHandle = readers.currentDeviceHandle;
-            // Only positive handles are acted on; 0 and negative handles are ignored.
-            if (deviceHandle > 0)
+            // Negative handles are ignored.
+            if (deviceHandle >= 0)
             {
                 RS_TakeForceCaptureImage(deviceHandle);
             }
@@ -531,8 +533,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
         public void Cancel()
         {
-            deviceHandle = readers.currentDeviceHandle;
-            if (deviceHandle > 0)
+            if (deviceHandle >= 0)
             {
                 RS_AbortCapture(deviceHandle);
             }

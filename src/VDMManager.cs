@@ -342,7 +342,12 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                     connectionLost = true;
                     break;
                 }
-                catch (Exception) { }
+                catch (Exception ex)
+                {
+                    // Anything else, such as the agent being gone after Dispose, ends the pinging.
+                    TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "VDMManager.SendPingSignal(): Exception - {0}", ex.Message + Environment.NewLine + ex.StackTrace), System.Diagnostics.TraceEventType.Error, LogType.Ping);
+                    break;
+                }
 
                 Thread.Sleep(_PingInterval * 1000);
             }

@@ -1,5 +1,8 @@
+using System.Reflection;
 using System.Text;
+using System.Threading;
 using Peltevel.Dormezo.OBBERIA.EC.Messages;
+using Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager;
 using Xunit;
 
 namespace Peltevel.Dormezo.OBBERIA.EC.Tests
@@ -99,6 +102,22 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Tests
                 int width = record[41] << 8 | record[42];
                 int height = record[43] << 8 | record[44];
                 Assert.Equal(32 + 14 + width * height, record.Length);
+            }
+        }
+
+        [Fact]
+        public void ACountChangeWhileTheScannerIsHeldLeavesOneCaptureOnItsOwnHandle()
+        {
+            // The SDK reports two scanners; the stand-in plays one, so the second gives no handle.
+            typeof(RealScanReader).GetNestedType("RealScanReaders", BindingFlags.NonPublic).GetMethod("DeviceCountChanged", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(RealScanReader.Readers, new object[] { 2 });
+            using (DeviceClient xml = new DeviceClient("SlapXmlSocketServerPort"))
+            {
+                xml.Command(MessageType.DeviceStartCaptureRequest, BiometricPositionType.LEFT_INDEX_FINGER);
+                xml.Command(MessageType.DeviceForceCaptureRequest);
+                xml.Receive(m => m.MessageType == MessageType.DeviceEventRequest);
+                Thread.Sleep(500);
+                xml.Command(MessageType.DeviceSubscriptionRequest);
+                Assert.False(xml.Holds(m => m.MessageType == MessageType.DeviceEventRequest));
             }
         }
 

@@ -218,6 +218,11 @@ namespace Peltevel.Dormezo.OBBERIA.EC.Tests
             }
         }
 
+        public bool Holds(Func<SocketMessage, bool> match)
+        {
+            return _Kept.Any(match);
+        }
+
         public DeviceCommandResponse Command(MessageType type, BiometricPositionType position = BiometricPositionType.UNKNOWN)
         {
             DeviceCommandRequest request = new DeviceCommandRequest() { RequestId = Guid.NewGuid().ToString() };
