@@ -235,7 +235,6 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                         DeviceSerialNumber = Int32.Parse(deviceInfo.serialNumber);
                         deviceInfo.typeName = Convert.ToString(uid);
                         deviceInfo.firmwareRev = Encoding.UTF8.GetString(deviceData.firmwareVersion, 0, 8);
-                        string x = Encoding.UTF8.GetString(deviceData.productName, 0, 16);
                         // productName is null-terminated inside its 16 bytes, or fills them all.
                         int pos = Array.IndexOf(deviceData.productName, (byte)0);
                         deviceInfo.productName = Encoding.UTF8.GetString(deviceData.productName, 0, pos < 0 ? deviceData.productName.Length : pos);
