@@ -274,7 +274,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 // constructor returns before readers are added.
                 OnDeviceCountChanged.BeginInvoke(nDevice, null, null);
             }
-            protected virtual void Dispose2(bool disposing)
+            protected virtual void Dispose(bool disposing)
             {
                 if (!disposed)
                 {
@@ -304,14 +304,14 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
             public void Dispose()
             {
-                Dispose2(true);
+                Dispose(true);
             }
 
             ~RealScanReaders()
             {
                 try
                 {
-                    Dispose2(false);
+                    Dispose(false);
                 }
 
                 catch (Exception ex)
@@ -709,7 +709,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             return r.deviceInfo;
         }
 
-        private void Dispose2(bool disposing)
+        private void Dispose(bool disposing)
         {
             if (!disposed)
             {
@@ -746,14 +746,14 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
 
         public void Dispose()
         {
-            Dispose2(true);
+            Dispose(true);
         }
 
         ~RealScanReader()
         {
             try
             {
-                Dispose2(false);
+                Dispose(false);
             }
             catch (Exception ex)
             {
