@@ -225,9 +225,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                     {
                         deviceInfo = new RealScanDeviceInfo();
                         int uid = currentUID;
-                        int nMode = 0;
+                        int nUID = 0;
                         RSDeviceInfo deviceData = new RSDeviceInfo();
-                        RS_GetDeviceInfoEx(currentDeviceHandle, ref deviceData, ref nMode);
+                        RS_GetDeviceInfoEx(currentDeviceHandle, ref deviceData, ref nUID);
                         // The serial number is taken from the first five bytes of deviceID;
                         // Int32.Parse throws when those bytes are not digits, and that exception
                         // escapes this callback.
@@ -351,7 +351,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
         private static extern int RS_TakeCurrentImageData(int deviceHandle, int timeout, ref IntPtr imageData, ref int imageWidth, ref int imageHeight);
 
         [DllImport("RealScan_UID_SDK.dll", CharSet = CharSet.Ansi)]
-        private static extern int RS_RegisterDeviceChangeCallback(RSDeviceChangeCallback deviceCountCallback);
+        private static extern int RS_RegisterDeviceChangeCallback(RSDeviceChangeCallback deviceChangeCallback);
 
         [DllImport("RealScan_UID_SDK.dll", CharSet = CharSet.Ansi)]
         private static extern int RS_RegisterDeviceCountCallbackEx(RSDeviceCountCallbackEx deviceCountCallback);
@@ -370,7 +370,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
         private static extern int RS_RegisterResultCaptureCallback(int deviceHandle, RSResultCaptureCallback captureCallback);
 
         [DllImport("RealScan_UID_SDK.dll", CharSet = CharSet.Ansi)]
-        private static extern int RS_RegisterDeviceDisconnectCallback(RSDeviceDisconnectCallback captureCallback);
+        private static extern int RS_RegisterDeviceDisconnectCallback(RSDeviceDisconnectCallback disconnectCallback);
 
         [DllImport("RealScan_UID_SDK.dll", CharSet = CharSet.Ansi)]
         private static extern int RS_StartCapture(int deviceHandle, bool autoCapture, int timeout);
@@ -442,9 +442,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
         /// Inverse of FromFingerPosition; any mode not listed, such as two fingers or single
         /// finger, maps to 0.
         /// </summary>
-        private static int ToFingerPosition(RSCaptureMode imageType)
+        private static int ToFingerPosition(RSCaptureMode captureMode)
         {
-            switch (imageType)
+            switch (captureMode)
             {
                 case RSCaptureMode.RS_CAPTURE_FLAT_RIGHT_THUMB:
                     return 1;

@@ -169,10 +169,10 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
         /// <summary>
         /// Method that is called when the DM has sent a response to the ping request
         /// </summary>
-        /// <param name="deviceManagerEventRequest"></param>
-        private void DMSocketAgentOnPingEventResponse(DeviceManagerEventResponse deviceManagerEventRequest)
+        /// <param name="deviceManagerEventResponse"></param>
+        private void DMSocketAgentOnPingEventResponse(DeviceManagerEventResponse deviceManagerEventResponse)
         {
-            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "VDMManager.DMSocketAgentOnPingEventResponse(): Received ping response from DM for Request ID:{0}", deviceManagerEventRequest.RequestId), System.Diagnostics.TraceEventType.Information, LogType.PingResponse);
+            TraceLogger.Log(string.Format(CultureInfo.CurrentCulture, "VDMManager.DMSocketAgentOnPingEventResponse(): Received ping response from DM for Request ID:{0}", deviceManagerEventResponse.RequestId), System.Diagnostics.TraceEventType.Information, LogType.PingResponse);
         }
 
         /// <summary>
