@@ -750,7 +750,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             // cannot arrive before there is a receiver. The object parameter lets these methods be
             // queued as thread-pool or thread-start callbacks.
             this.XmlSocketServer = new XmlSocketServer(this.XmlSocketServerPort);
-            this.XmlSocketServer.OnSocketServerStarted += new Peltevel.Dormezo.OBBERIA.EC.SocketServer.Delegates.SocketServerStartedHandler(XmlSocketServerOnSocketServerStarted);
+            this.XmlSocketServer.OnSocketServerStarted += new Delegates.SocketServerStartedHandler(XmlSocketServerOnSocketServerStarted);
             this.XmlSocketServer.OnSubscriptionRequest += new Delegates.DeviceCommandRequestHandler(XmlSocketServerOnSubscriptionRequest);
             this.XmlSocketServer.OnStartCaptureRequest += new Delegates.DeviceCommandRequestHandler(XmlSocketServerOnStartCaptureRequest);
             this.XmlSocketServer.OnForceCaptureRequest += new Delegates.DeviceCommandRequestHandler(XmlSocketServerOnForceCaptureRequest);
@@ -773,7 +773,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
         protected void StartVideoSocket(object state)
         {
             this.VideoSocketServer = new VideoSocketServer(this.VideoSocketServerPort);
-            this.VideoSocketServer.OnSocketServerStarted += new Peltevel.Dormezo.OBBERIA.EC.SocketServer.Delegates.SocketServerStartedHandler(VideoSocketServerOnSocketServerStarted);
+            this.VideoSocketServer.OnSocketServerStarted += new Delegates.SocketServerStartedHandler(VideoSocketServerOnSocketServerStarted);
             this.VideoSocketServer.OnFrameRequest += new Delegates.FrameRequestHandler(VideoSocketServerOnFrameRequest);
             this.VideoSocketServer.Start();
 
@@ -792,7 +792,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
         protected void StartSampleSocket(object state)
         {
             this.SampleSocketServer = new SampleSocketServer(this.SampleSocketServerPort);
-            this.SampleSocketServer.OnSocketServerStarted += new Peltevel.Dormezo.OBBERIA.EC.SocketServer.Delegates.SocketServerStartedHandler(SampleSocketServerOnSocketServerStarted);
+            this.SampleSocketServer.OnSocketServerStarted += new Delegates.SocketServerStartedHandler(SampleSocketServerOnSocketServerStarted);
             this.SampleSocketServer.OnSampleRequest += new Delegates.SampleRequestHandler(SampleSocketServerOnSampleRequest);
             this.SampleSocketServer.Start();
 
@@ -816,7 +816,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                     // Removing with a new delegate works because delegates compare equal by target
                     // and method. Errors while detaching are swallowed, so the server is still
                     // disposed.
-                    this.XmlSocketServer.OnSocketServerStarted -= new Peltevel.Dormezo.OBBERIA.EC.SocketServer.Delegates.SocketServerStartedHandler(XmlSocketServerOnSocketServerStarted);
+                    this.XmlSocketServer.OnSocketServerStarted -= new Delegates.SocketServerStartedHandler(XmlSocketServerOnSocketServerStarted);
                     this.XmlSocketServer.OnSubscriptionRequest -= new Delegates.DeviceCommandRequestHandler(XmlSocketServerOnSubscriptionRequest);
                     this.XmlSocketServer.OnStartCaptureRequest -= new Delegates.DeviceCommandRequestHandler(XmlSocketServerOnStartCaptureRequest);
                     this.XmlSocketServer.OnForceCaptureRequest -= new Delegates.DeviceCommandRequestHandler(XmlSocketServerOnForceCaptureRequest);
@@ -848,7 +848,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             {
                 try
                 {
-                    this.VideoSocketServer.OnSocketServerStarted -= new Peltevel.Dormezo.OBBERIA.EC.SocketServer.Delegates.SocketServerStartedHandler(VideoSocketServerOnSocketServerStarted);
+                    this.VideoSocketServer.OnSocketServerStarted -= new Delegates.SocketServerStartedHandler(VideoSocketServerOnSocketServerStarted);
                     this.VideoSocketServer.OnFrameRequest -= new Delegates.FrameRequestHandler(VideoSocketServerOnFrameRequest);
                 }
                 catch
@@ -874,7 +874,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             {
                 try
                 {
-                    this.SampleSocketServer.OnSocketServerStarted -= new Peltevel.Dormezo.OBBERIA.EC.SocketServer.Delegates.SocketServerStartedHandler(SampleSocketServerOnSocketServerStarted);
+                    this.SampleSocketServer.OnSocketServerStarted -= new Delegates.SocketServerStartedHandler(SampleSocketServerOnSocketServerStarted);
                     this.SampleSocketServer.OnSampleRequest -= new Delegates.SampleRequestHandler(SampleSocketServerOnSampleRequest);
                 }
                 catch

@@ -97,7 +97,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             {
                 // Only the first reader is used, and its handlers are added once, when it is
                 // taken; with no reader present _Device keeps its old value, which may be null.
-                _Device = (RealScanReader)_SlapCollection[0];
+                _Device = _SlapCollection[0];
                 AddEventHandlers();
             }
         }
@@ -173,9 +173,9 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             {
                 case BiometricPositionType.RIGHT_SLAP_FINGERS:
                 case BiometricPositionType.LEFT_SLAP_FINGERS:
-                    return (4) - (startCaptureRequest.MissingBiometrics == null ? 0 : startCaptureRequest.MissingBiometrics.Length);
+                    return 4 - (startCaptureRequest.MissingBiometrics == null ? 0 : startCaptureRequest.MissingBiometrics.Length);
                 case BiometricPositionType.BOTH_THUMBS:
-                    return (2) - (startCaptureRequest.MissingBiometrics == null ? 0 : startCaptureRequest.MissingBiometrics.Length);
+                    return 2 - (startCaptureRequest.MissingBiometrics == null ? 0 : startCaptureRequest.MissingBiometrics.Length);
 
                 default:
                     return 1;
@@ -274,12 +274,12 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             SocketMessage message = new SocketMessage
             {
                 IsRequest = true,
-                MessageType = Peltevel.Dormezo.OBBERIA.EC.Messages.MessageType.DeviceEventRequest,
+                MessageType = MessageType.DeviceEventRequest,
                 CorrelationID = deviceEventRequest.RequestId
             };
             // The serialised XML is encoded as ASCII, so any character outside that range becomes
             // a substitute byte.
-            message.Message = System.Text.Encoding.ASCII.GetBytes(MessageSerializer.Serialize(deviceEventRequest));
+            message.Message = Encoding.ASCII.GetBytes(MessageSerializer.Serialize(deviceEventRequest));
             XmlSocketServer.Send(message);
         }
 

@@ -224,7 +224,6 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                     else
                     {
                         deviceInfo = new RealScanDeviceInfo();
-                        int uid = currentUID;
                         int nUID = 0;
                         RSDeviceInfo deviceData = new RSDeviceInfo();
                         RS_GetDeviceInfoEx(currentDeviceHandle, ref deviceData, ref nUID);
@@ -233,7 +232,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                         // escapes this callback.
                         deviceInfo.serialNumber = Encoding.UTF8.GetString(deviceData.deviceID, 0, 5);
                         DeviceSerialNumber = Int32.Parse(deviceInfo.serialNumber);
-                        deviceInfo.typeName = Convert.ToString(uid);
+                        deviceInfo.typeName = Convert.ToString(currentUID);
                         deviceInfo.firmwareRev = Encoding.UTF8.GetString(deviceData.firmwareVersion, 0, 8);
                         // productName is null-terminated inside its 16 bytes, or fills them all.
                         int pos = Array.IndexOf(deviceData.productName, (byte)0);
@@ -266,10 +265,10 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 OnDeviceCountChanged = DeviceCountChanged;
                 // The callback is registered before RS_InitializeDevices so device changes during
                 // initialisation are reported.
-                int r = RS_RegisterDeviceCountCallbackEx(OnDeviceCountChanged);
+                RS_RegisterDeviceCountCallbackEx(OnDeviceCountChanged);
 
                 int nDevice = 0;
-                r = RS_InitializeDevices(ref nDevice);
+                RS_InitializeDevices(ref nDevice);
                 // BeginInvoke runs the first enumeration on a thread-pool thread, so the
                 // constructor returns before readers are added.
                 OnDeviceCountChanged.BeginInvoke(nDevice, null, null);
@@ -294,7 +293,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                         // disposed.
                         RS_ExitAllDevices();
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         
                     }
@@ -314,7 +313,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                     Dispose(false);
                 }
 
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -502,8 +501,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             {
                 if (value)
                 {
-                    RSCaptureMode r = FromFingerPosition(FingerPosition);
-                    RS_SetCaptureMode(deviceHandle, (int)r, 0, true); //  RS_IMAGE_QUALITY_HIGH will reduce the speed of image data aquisition
+                    RS_SetCaptureMode(deviceHandle, (int)FromFingerPosition(FingerPosition), 0, true); //  RS_IMAGE_QUALITY_HIGH will reduce the speed of image data aquisition
                     RS_SetDetactableFingers(deviceHandle, NoOfDetectableObjects);
                     RS_StartCapture(deviceHandle, true, 300000);
                 }
@@ -570,9 +568,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
         }
         private void DataCaptured(int deviceHandle, int errorCode, IntPtr imageDataBuffer, int imageWidth, int imageHeight, double timeStamp, byte isFinal, RSCaptureMode captureMode, int detectedObjects)
         {
-            int fingerPosition = 0;
-
-            fingerPosition = ToFingerPosition(captureMode);
+            int fingerPosition = ToFingerPosition(captureMode);
 
             if (OnDataAvailable != null)
             {
@@ -588,7 +584,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                     int nistQuality = -1;
                     // The quality score is computed on the native buffer before the event fires,
                     // while the buffer is still valid inside this callback.
-                    Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager.RealScanReader.RS_SegQuality(imageDataBuffer, imageWidth, imageHeight, (int)captureMode, ref nistQuality);
+                    RS_SegQuality(imageDataBuffer, imageWidth, imageHeight, (int)captureMode, ref nistQuality);
 
                     byte[] biometricData = GetISOData(imageData, fingerPosition, data, nistQuality);
                     SlapDataAvailableEventArgs args = new SlapDataAvailableEventArgs(biometricData);
@@ -601,8 +597,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 {
                     // On failure subscribers get args with null data and default finger position,
                     // status and count, so they must check for null.
-                    byte[] biometricData = null;
-                    SlapDataAvailableEventArgs args = new SlapDataAvailableEventArgs(biometricData);
+                    SlapDataAvailableEventArgs args = new SlapDataAvailableEventArgs(null);
                     OnDataAvailable(null, args);
                 }
             }
@@ -728,14 +723,14 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                             RS_ExitDevice(deviceHandle);
                             break;
                         }
-                        catch (Exception ex)
+                        catch (Exception)
                         {
 
                         }
                     }
 
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
 
                 }
@@ -755,7 +750,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
             {
                 Dispose(false);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
 
             }

@@ -229,7 +229,6 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
         /// </summary>
         private static List<int> GetPortNumbers()
         {
-            int port = 0;
             List<int> ports = new List<int>();
             string sPort = ConfigurationManager.AppSettings["DMSocketPort"];
             // A missing, empty or "0" setting uses all ten default ports, 4401 to 4410. Text that
@@ -245,8 +244,7 @@ namespace Peltevel.Dormezo.OBBERIA.EC.VendorDeviceManager
                 {
                     // Only a FormatException falls back to the defaults. Any other conversion
                     // failure propagates out of the constructor.
-                    port = Convert.ToInt32(sPort, CultureInfo.CurrentCulture);
-                    ports.Add(port);
+                    ports.Add(Convert.ToInt32(sPort, CultureInfo.CurrentCulture));
                 }
                 catch (FormatException)
                 {
